@@ -92,11 +92,11 @@ namespace JalviNia {
                 string winDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
                 string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                 string pf86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                if (full.StartsWith(winDir, StringComparison.OrdinalIgnoreCase)) return true;
-                if (full.StartsWith(pf, StringComparison.OrdinalIgnoreCase)) return true;
-                // GetFolderPath returns an empty string for a folder that does not exist.
-                // StartsWith("") is always true, so without this check every path would count as
-                // unsafe.
+                // GetFolderPath returns an empty string for a folder that does not exist, as any
+                // of these three may. StartsWith("") is always true, so without these checks every
+                // path would count as unsafe.
+                if (!string.IsNullOrEmpty(winDir) && full.StartsWith(winDir, StringComparison.OrdinalIgnoreCase)) return true;
+                if (!string.IsNullOrEmpty(pf) && full.StartsWith(pf, StringComparison.OrdinalIgnoreCase)) return true;
                 if (!string.IsNullOrEmpty(pf86) && full.StartsWith(pf86, StringComparison.OrdinalIgnoreCase)) return true;
                 return false;
             } catch {
@@ -107,10 +107,11 @@ namespace JalviNia {
         /// <summary>
         /// A folder that already holds the exe is reused for a reinstall. Any other folder gets an
         /// app subfolder, e.g. "D:\Apps" becomes "D:\Apps\CydaVo". The wipe in Install and the
-        /// rmdir in Uninstall then only act on that subfolder.
+        /// rmdir in Uninstall then only act on that subfolder. The default folder is already the
+        /// app's own, so the window's prefilled path gets no second subfolder.
         /// </summary>
         internal static string SafeTarget(string dir) {
-            if (string.IsNullOrWhiteSpace(dir)) return DefaultDir();
+            if (string.IsNullOrWhiteSpace(dir) || string.Equals(dir, DefaultDir(), StringComparison.OrdinalIgnoreCase)) return DefaultDir();
             if (IsUnsafeDir(dir)) return DefaultDir();
             if (File.Exists(Path.Combine(dir, ExeName))) return dir;
             return Path.Combine(dir, AppName);
