@@ -145,6 +145,9 @@ namespace JalviNia {
                 MessageBox.Show(Strings.ErrorPrefix + "\n" + ex.Message, "CydaVo", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 _install.Enabled = true;
                 _cancel.Enabled = true;
+                _path.Enabled = true;
+                _browse.Enabled = true;
+                _desktop.Enabled = true;
             }
         }
     }
